@@ -10,4 +10,5 @@ if ! (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then
   mono "$root/bin/SqlServerStandIn.exe" "$port" "$app/DalroNex.db" "$app/TaskTable.sql" &
   until (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do sleep 0.2; done
 fi
+ln -sf /usr/share/fonts/truetype/wqy/wqy-zenhei.ttc "$app/simsun.ttc"
 cd "$app" && exec mono DalroNex.exe

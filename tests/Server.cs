@@ -129,11 +129,11 @@ namespace Tests
             return Convert.ToInt32(row["State"]);
         }
 
-        /// <summary>Waits until the task's row is in the state, and returns it.</summary>
+        /// <summary>Waits until the task's row is in the state, and for the end states 2 and 3 stamped by CallBack, and returns it.</summary>
         public DataRow WaitFor(long id, int state, int seconds = 30)
         {
             DataRow row = null;
-            WaitUntil(() => State(row = Row(id)) == state, seconds);
+            WaitUntil(() => State(row = Row(id)) == state && (state > 3 || row["CompleteTime"] != DBNull.Value), seconds);
             return row;
         }
 
@@ -155,12 +155,25 @@ namespace Tests
             }
         }
 
-        /// <summary>A short clip with video and audio, made with ffmpeg.</summary>
-        public string Clip(string name, string video = "testsrc", string codecs = "")
+        /// <summary>A clip with video from the lavfi source and a tone, made with ffmpeg; its extension picks the format.</summary>
+        public string Clip(string name, string video = "testsrc=size=320x240:rate=25", int seconds = 3)
         {
             string path = Path.Combine(App, name);
-            Run("ffmpeg", "-v error -y -f lavfi -i " + video + "=size=320x240:rate=25 -f lavfi -i sine=frequency=440 -t 3 " + codecs + " \"" + path + "\"");
+            Run("ffmpeg", "-v error -y -f lavfi -i " + video + " -f lavfi -i sine=frequency=440 -t " + seconds + " -pix_fmt yuv420p \"" + path + "\"");
             return path;
+        }
+
+        /// <summary>One frame of a picture, or of a clip at a time in seconds, as raw pixels of an ffmpeg pixel format.</summary>
+        public static byte[] Frame(string file, double seconds, string format)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("ffmpeg", "-v error " + (seconds > 0 ? "-ss " + seconds : "") + " -i \"" + file + "\" -frames:v 1 -f rawvideo -pix_fmt " + format + " -") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process process = Process.Start(info))
+            {
+                MemoryStream frame = new MemoryStream();
+                process.StandardOutput.BaseStream.CopyTo(frame);
+                process.WaitForExit();
+                return frame.ToArray();
+            }
         }
     }
 }
