@@ -74,7 +74,7 @@ namespace Tests
         public void Dispose()
         {
             Stop();
-            Process.Start("pkill", "-f " + App).WaitForExit();
+            Run("pkill", "-f " + App);
             Directory.Delete(App, true);
         }
 

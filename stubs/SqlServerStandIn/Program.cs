@@ -264,7 +264,7 @@ namespace SqlServerStandIn
         /// T-SQL to SQLite, outside string literals only: Top N, getDate(), DATEADD(s, n, getDate()),
         /// 'text' + [col], the identity column, and text columns that compare without case.
         /// </summary>
-        public static string Translate(string sql)
+        private static string Translate(string sql)
         {
             string[] parts = Regex.Split(sql, "('(?:[^']|'')*')");
             for (int i = 0; i < parts.Length; i += 2)
