@@ -29,6 +29,11 @@ namespace Tests
                 Assert.Matches("^" + Regex.Escape(server.Text(7)) + @"\[[^]]+\]\r\n" + Regex.Escape(server.Text(1)) + @"\[[^]]+\]\r\n$", row["StateText"].ToString());
                 Assert.Equal(11, Server.State(server.Row(other)));
                 Assert.Equal(2, Server.State(server.Row(done)));
+                server.Stop();
+                File.WriteAllText(Path.Combine(server.App, "ErrSpy.bin"), "");
+                long again = server.Insert("Command", "bogus", "State", 11);
+                server.Start();
+                Assert.StartsWith(server.Text(7) + "[", server.WaitFor(again, 7)["StateText"].ToString());
             }
         }
 

@@ -33,6 +33,9 @@ namespace Tests
                 Assert.True(watermark > 100, watermark + " light pixels at the top");
                 Assert.Contains("\n" + server.Text(12) + "[", server.WaitFor(avi, 2, 60)["StateText"].ToString());
                 Assert.Equal(176 * 144, Server.Frame(Path.Combine(server.App, "out", "clip.avi"), 1, "gray").Length);
+                long noSize = server.Insert("Command", "toflv", "SourceFile", blue, "TargetFile", Path.Combine(server.App, "out", "nosize.flv"), "VideoSize", "",
+                    "VideoFrameRate", "25", "VideoBitRate", "300", "AudioSampleRate", "22050", "AudioBitRate", "64");
+                server.WaitFor(noSize, 2, 60);
             }
         }
 
@@ -106,8 +109,9 @@ namespace Tests
                 long flv = server.Insert("Command", "getlength", "SourceFile", server.Clip("clip.flv"));
                 long avi = server.Insert("Command", "getlength", "SourceFile", server.Clip("clip.avi"));
                 long mp4 = server.Insert("Command", "getlength", "SourceFile", server.Clip("clip.mp4"));
+                long mjpeg = server.Insert("Command", "getlength", "SourceFile", server.Clip("clip.mjpeg"));
                 long bad = server.Insert("Command", "getlength", "SourceFile", junk);
-                foreach (long[] task in new[] { new[] { flv, 22 }, new[] { avi, 42 }, new[] { mp4, 42 } })
+                foreach (long[] task in new[] { new[] { flv, 22 }, new[] { avi, 42 }, new[] { mp4, 42 }, new[] { mjpeg, 42 } })
                 {
                     DataRow row = server.WaitFor(task[0], 2);
                     Assert.InRange(Convert.ToDouble(row["SourceLength"]), 2.9, 3.2);
@@ -134,6 +138,7 @@ namespace Tests
                 Assert.Contains("\r\nend Video\r\n\r\n\r\nAudio\r\n", info);
                 Assert.EndsWith("\r\nend Audio\r\n", info);
                 Assert.Contains("\n" + server.Text(52) + "[", row["StateText"].ToString());
+                Assert.EndsWith("\r\nend Video\r\n\r\n\r\nAudio\r\nend Audio\r\n", server.WaitFor(server.Insert("Command", "getinfo", "SourceFile", server.Clip("clip.mjpeg")), 2)["SourceInfo"].ToString());
             }
         }
     }
