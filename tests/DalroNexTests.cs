@@ -111,7 +111,7 @@ namespace Tests
                     string body = new StreamReader(context.Request.InputStream).ReadToEnd();
                     lock (listener)
                     {
-                        posted += context.Request.Url.AbsolutePath + "?" + body + "\n";
+                        posted += context.Request.Url.AbsolutePath + "?" + WebUtility.UrlDecode(body) + "\n";
                     }
                     byte[] answer = Encoding.UTF8.GetBytes("ok " + context.Request.Url.AbsolutePath);
                     context.Response.OutputStream.Write(answer, 0, answer.Length);
