@@ -94,9 +94,9 @@ namespace HXServerSet
         /// Writes to the same file InitSystem reads, but the static field keeps its old value until
         /// InitSystem runs again.
         /// </summary>
-        public void SetConfig(string sSecttion, string sName, string sValue)
+        public void SetConfig(string sSection, string sName, string sValue)
         { 
-            this.HXCommon.WriteIni(IniPath, sSecttion, sName, sValue);
+            this.HXCommon.WriteIni(IniPath, sSection, sName, sValue);
         }
         
         /// <summary>
